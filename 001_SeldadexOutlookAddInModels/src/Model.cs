@@ -53,7 +53,7 @@ namespace Seldadex.Outlook.AddIn.Models
             _serviceClient = new ServiceClient(Settings.UserName, Settings.Password, Settings.UseProxy,
                                                Settings.ProxyAddress, Settings.ProxyPort, Settings.ProxyUserName,
                                                Settings.ProxyPassword,
-                                               "https://outlook-api.example/api/outlook-plugin/v1/");
+                                               Settings.ServiceUrl);
             _office2007Installed = Helpers.IsOffice2007Installed();
 
             _updateTimer = new Timer { Interval = 5000 }; // First update will be in 5s 
@@ -338,7 +338,7 @@ namespace Seldadex.Outlook.AddIn.Models
         private void UpdateTimerOnTick(object sender, EventArgs eventArgs)
         {
             _updateTimer.Interval = DefaultUpdateTimerIntervalMs;
-            _serviceClient = new ServiceClient(Settings.UserName, Settings.Password, Settings.UseProxy, Settings.ProxyAddress, Settings.ProxyPort, Settings.ProxyUserName, Settings.ProxyPassword, "https://outlook-api.example/api/outlook-plugin/v1/");
+            _serviceClient = new ServiceClient(Settings.UserName, Settings.Password, Settings.UseProxy, Settings.ProxyAddress, Settings.ProxyPort, Settings.ProxyUserName, Settings.ProxyPassword, Settings.ServiceUrl);
             Logger.Info("Backround update started");
 
             try
@@ -691,7 +691,7 @@ namespace Seldadex.Outlook.AddIn.Models
                     Logger.Info("Using proxy server '{0}:{1}', user='{2}'", Settings.ProxyAddress, Settings.ProxyPort, Settings.ProxyUserName);
                 }
 
-                var serviceClient = new ServiceClient(userName, password, Settings.UseProxy, Settings.ProxyAddress, Settings.ProxyPort, Settings.ProxyUserName, Settings.ProxyPassword, "https://outlook-api.example/api/outlook-plugin/v1/");
+                var serviceClient = new ServiceClient(userName, password, Settings.UseProxy, Settings.ProxyAddress, Settings.ProxyPort, Settings.ProxyUserName, Settings.ProxyPassword, Settings.ServiceUrl);
 
                 branding = serviceClient.GetBranding();
             }

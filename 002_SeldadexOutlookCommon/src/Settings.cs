@@ -52,6 +52,7 @@ namespace Seldadex.Outlook.Common
         public string ProxyUserName { get; set; }
         public string ProxyPassword { get; set; }
         public string VideoMeetingRoomName { get; set; }
+        public string ServiceUrl { get; set; }
         #endregion
 
         /// <summary>
@@ -123,6 +124,7 @@ namespace Seldadex.Outlook.Common
                 Name = config.AppSettings.Settings["Name"].Value;
                 UserName = config.AppSettings.Settings["UserName"].Value;
                 VideoMeetingRoomName = config.AppSettings.Settings["VideoMeetingRoomName"].Value;
+                ServiceUrl = config.AppSettings.Settings["ServiceUrl"].Value;
 
                 if (config.AppSettings.Settings["UseProxy"] != null && config.AppSettings.Settings["UseProxy"].Value != null)
                 {
