@@ -7,7 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
-using Seldadex.Outlook.AddIn.Interfaces;
+using Seldadex.Outlook.AddIn;
 using Seldadex.Outlook.AddIn.Models;
 using Seldadex.Outlook.AddIn.Properties;
 using Seldadex.Outlook.AddIn.Views;
@@ -61,8 +61,9 @@ namespace Seldadex.Outlook.Tests
         {
             Ui.Run(() =>
                 {
-                    var brandable = new Brandable();
-                    Model.Instance.RegisterBrandableUI(brandable);
+                    var ribbon = new Ribbon();
+                    var redrawn = false;
+                    ribbon.BrandingChanged += (sender, eventArgs) => redrawn = true;
                     Ui.PumpUntil(() => Ui.Open<Update>() != null);
 
                     var settings = Model.Instance.Settings;
@@ -79,7 +80,8 @@ namespace Seldadex.Outlook.Tests
                     {
                         Assert.Equal(new Size(32, 32), icon.Size);
                     }
-                    Assert.True(brandable.Applied);
+                    Assert.True(redrawn);
+                    Assert.Equal("Sample Meetings", ribbon.Label);
                 });
         }
 
@@ -221,16 +223,6 @@ namespace Seldadex.Outlook.Tests
             using (var box = new RichTextBox { Rtf = Encoding.ASCII.GetString(rtf) })
             {
                 return box.Text;
-            }
-        }
-
-        private class Brandable : IBrandable
-        {
-            public bool Applied { get; private set; }
-
-            public void ApplyBranding()
-            {
-                Applied = true;
             }
         }
     }
