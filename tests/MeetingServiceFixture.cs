@@ -61,15 +61,14 @@ namespace Seldadex.Outlook.Tests
                             UseShellExecute = false, RedirectStandardOutput = true
                         }
                 };
-            using (var started = new ManualResetEventSlim())
+            // Not disposed: the handler goes on seeing the service's later lines, such as the reports it prints.
+            var started = new ManualResetEventSlim();
+            _process.OutputDataReceived += (sender, eventArgs) => started.Set();
+            _process.Start();
+            _process.BeginOutputReadLine();
+            if (!started.Wait(30000))
             {
-                _process.OutputDataReceived += (sender, eventArgs) => started.Set();
-                _process.Start();
-                _process.BeginOutputReadLine();
-                if (!started.Wait(30000))
-                {
-                    throw new TimeoutException("The meeting service stand-in did not start");
-                }
+                throw new TimeoutException("The meeting service stand-in did not start");
             }
         }
 
