@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Text;
 using Seldadex.Outlook.Common;
@@ -102,6 +103,8 @@ namespace Seldadex.Outlook.Tests
         {
             var resized = Helpers.ResizeImageToRibbonIcon(new Bitmap(64, 32));
             Assert.Equal(new Size(32, 32), resized.Size);
+            var fromPalette = Helpers.ResizeImageToRibbonIcon(new Bitmap(64, 32, PixelFormat.Format8bppIndexed));
+            Assert.Equal(new Size(32, 32), fromPalette.Size);
 
             var square = new Bitmap(48, 48);
             Assert.Same(square, Helpers.ResizeImageToRibbonIcon(square));

@@ -103,7 +103,13 @@ namespace Seldadex.Outlook.Common
                 @"Software\Wow6432Node\Microsoft\Office\12.0\Outlook\InstallRoot"
             };
             // Checks both the native and the 32-bit-on-64-bit registry views of Office 12.0.
-            return keys.Any(key => Registry.LocalMachine.OpenSubKey(key)!= null);
+            return keys.Any(key =>
+                {
+                    using (var subKey = Registry.LocalMachine.OpenSubKey(key))
+                    {
+                        return subKey != null;
+                    }
+                });
         }
         /// <summary>
         /// Fits a non-square image into a 32x32 canvas keeping its aspect ratio and centring it;
@@ -131,28 +137,37 @@ namespace Seldadex.Outlook.Common
                 newWidth = (int)(image.Width * ratio);
             }
 
+            Image thumb = null;
             try
             {
-                // Keeps the source pixel format; Graphics.FromImage throws for indexed formats,
-                // which lands in the ArgumentException handler only if that is the thrown type.
-                Image thumb = new Bitmap(32, 32, image.PixelFormat);
-                Graphics graphic = Graphics.FromImage(thumb);
+                // Keeps the source pixel format, except an indexed one: Graphics.FromImage cannot
+                // draw into that, so such an icon is drawn in 32-bit ARGB.
+                var pixelFormat = (image.PixelFormat & System.Drawing.Imaging.PixelFormat.Indexed) != 0
+                    ? System.Drawing.Imaging.PixelFormat.Format32bppArgb
+                    : image.PixelFormat;
+                thumb = new Bitmap(32, 32, pixelFormat);
+                using (Graphics graphic = Graphics.FromImage(thumb))
+                {
+                    graphic.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
+                    graphic.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
+                    graphic.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
 
-                graphic.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-                graphic.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-                graphic.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                    // Centring offset; for 32x16 this is (0, 8), leaving equal bands top and bottom.
+                    var moveHorizont = Math.Abs(newWidth - 32) / 2;
+                    var movevertical = Math.Abs(newHeight - 32) / 2;
 
-                // Centring offset; for 32x16 this is (0, 8), leaving equal bands top and bottom.
-                var moveHorizont = Math.Abs(newWidth - 32) / 2;
-                var movevertical = Math.Abs(newHeight - 32) / 2;
-
-                var aa = new Rectangle(moveHorizont, movevertical, newWidth, newHeight);
-                graphic.DrawImage(image, aa);
+                    var aa = new Rectangle(moveHorizont, movevertical, newWidth, newHeight);
+                    graphic.DrawImage(image, aa);
+                }
                 return thumb;
             }
             catch (ArgumentException argumentException)
             {
                 Logger.ErrorException("Error resizing icon",argumentException);
+                if (thumb != null)
+                {
+                    thumb.Dispose();
+                }
                 return null;
             }
         }
