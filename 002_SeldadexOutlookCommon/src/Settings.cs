@@ -252,7 +252,10 @@ namespace Seldadex.Outlook.Common
         {
             logoImage.Save(LogoImagePath, ImageFormat.Png);
             
-            Helpers.ResizeImageToRibbonIcon(iconImage).Save(IconImagePath, ImageFormat.Png);
+            using (var ribbonIcon = Helpers.ResizeImageToRibbonIcon(iconImage))
+            {
+                ribbonIcon.Save(IconImagePath, ImageFormat.Png);
+            }
 
             // Reloads so Logo and Icon reflect the files just written.
             LoadImages();
