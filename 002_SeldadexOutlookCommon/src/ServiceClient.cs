@@ -183,9 +183,9 @@ namespace Seldadex.Outlook.Common
         /// </summary>
         private Stream GetStream(string uri)
         {
-            using (var response = GetRequest(uri, DefaultRequestTimeoutMs).GetResponse() as HttpWebResponse)
+            try
             {
-                try
+                using (var response = GetRequest(uri, DefaultRequestTimeoutMs).GetResponse() as HttpWebResponse)
                 {
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
@@ -204,17 +204,17 @@ namespace Seldadex.Outlook.Common
                     Logger.Error("Got unsupported status code {0}. Uri={1}", response.StatusCode, uri);
                     throw new InvalidOperationException(string.Format("Error. Got unsupported status code {0}", response.StatusCode));
                 }
-                catch (WebException webException)
+            }
+            catch (WebException webException)
+            {
+                // GetResponse throws on 4xx/5xx, so 401 only arrives here through
+                // WebException, not through StatusCode.
+                if (webException.Response != null && ((HttpWebResponse)webException.Response).StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    // GetResponse throws on 4xx/5xx, so 401 only arrives here through
-                    // WebException, not through StatusCode.
-                    if (webException.Response != null && ((HttpWebResponse)webException.Response).StatusCode == HttpStatusCode.Unauthorized)
-                    {
-                        Logger.Error("Got status code 401. Uri={0}", uri);
-                        throw new AuthorizationFailedException("Wrong user name or password");
-                    }
-                    throw;
+                    Logger.Error("Got status code 401. Uri={0}", uri);
+                    throw new AuthorizationFailedException("Wrong user name or password");
                 }
+                throw;
             }
         }
 
