@@ -242,28 +242,29 @@ namespace Seldadex.Outlook.AddIn.Models
                         if (activeInspector.EditorType == Outlook.OlEditorType.olEditorRTF ||
                             activeInspector.EditorType == Outlook.OlEditorType.olEditorWord)
                         {
-                            var rtfLinkBox = new RichTextBox();
-                            var rtfTextBox = new RichTextBox();
-
-                            using (var ms = new MemoryStream())
+                            using (var rtfLinkBox = new RichTextBox())
+                            using (var rtfTextBox = new RichTextBox())
                             {
-                                ms.Write(appointment.RTFBody, 0, appointment.RTFBody.Length);
-                                ms.Seek(0, SeekOrigin.Begin);
-                                rtfTextBox.LoadFile(ms, RichTextBoxStreamType.RichText);
-                            }
+                                using (var ms = new MemoryStream())
+                                {
+                                    ms.Write(appointment.RTFBody, 0, appointment.RTFBody.Length);
+                                    ms.Seek(0, SeekOrigin.Begin);
+                                    rtfTextBox.LoadFile(ms, RichTextBoxStreamType.RichText);
+                                }
 
-                            using (var ms = new MemoryStream())
-                            {
-                                var asciiBytes = Encoding.ASCII.GetBytes(invitationText);
-                                ms.Write(asciiBytes, 0, asciiBytes.Length);
-                                ms.Seek(0, SeekOrigin.Begin);
-                                rtfLinkBox.LoadFile(ms, RichTextBoxStreamType.RichText);
-                            }
+                                using (var ms = new MemoryStream())
+                                {
+                                    var asciiBytes = Encoding.ASCII.GetBytes(invitationText);
+                                    ms.Write(asciiBytes, 0, asciiBytes.Length);
+                                    ms.Seek(0, SeekOrigin.Begin);
+                                    rtfLinkBox.LoadFile(ms, RichTextBoxStreamType.RichText);
+                                }
 
-                            rtfTextBox.Select(rtfTextBox.TextLength, 0);
-                            rtfTextBox.SelectedRtf = rtfLinkBox.Rtf;
-                            appointment.Location = videoMeetingRoomName;
-                            appointment.RTFBody = Encoding.ASCII.GetBytes(rtfTextBox.Rtf);
+                                rtfTextBox.Select(rtfTextBox.TextLength, 0);
+                                rtfTextBox.SelectedRtf = rtfLinkBox.Rtf;
+                                appointment.Location = videoMeetingRoomName;
+                                appointment.RTFBody = Encoding.ASCII.GetBytes(rtfTextBox.Rtf);
+                            }
                         }
                         else
                         {
@@ -488,12 +489,19 @@ namespace Seldadex.Outlook.AddIn.Models
             }
         }
 
-        private void SetAppointmentRTFBodyUsingMAPI(Outlook.AppointmentItem item)
+        private void SetAppointmentRTFBodyUsingMAPI(Outlook.AppointmentItem item, string invitationText)
         {
             int retValue;
             var messageUnknown = Marshal.GetIUnknownForObject(item.MAPIOBJECT);
 
-            retValue = SetAppointmentRTFBody(messageUnknown, Settings.InvitationText);
+            try
+            {
+                retValue = SetAppointmentRTFBody(messageUnknown, invitationText);
+            }
+            finally
+            {
+                Marshal.Release(messageUnknown);
+            }
 
             switch (retValue)
             {
@@ -551,7 +559,7 @@ namespace Seldadex.Outlook.AddIn.Models
                         item.Subject = AppointmentSubjectText;
                         if(_office2007Installed)
                         {
-                            SetAppointmentRTFBodyUsingMAPI(item);
+                            SetAppointmentRTFBodyUsingMAPI(item, invitationText);
                         }
                         else
                         {
