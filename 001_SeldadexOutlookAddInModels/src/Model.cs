@@ -56,7 +56,7 @@ namespace Seldadex.Outlook.AddIn.Models
                                                Settings.ServiceUrl);
             _office2007Installed = Helpers.IsOffice2007Installed();
 
-            _updateTimer = new Timer { Interval = 5000 }; // First update will be in 5s 
+            _updateTimer = new Timer { Interval = SmallUpdateTimerIntervalMs }; // First update will be in 5s 
             _updateTimer.Tick += UpdateTimerOnTick;
             if (!Settings.IsEmpty)
             {
@@ -107,7 +107,7 @@ namespace Seldadex.Outlook.AddIn.Models
 
         public void RunInstaller(string fileName)
         {
-            var process = new Process { StartInfo = new ProcessStartInfo(fileName) { UseShellExecute = false, Arguments = "/SilentUpgrade" } };
+            var process = new Process { StartInfo = new ProcessStartInfo(fileName) { UseShellExecute = false, Arguments = Helpers.SilentUpgradeSetupStartArgument } };
 
             try
             {
@@ -229,7 +229,7 @@ namespace Seldadex.Outlook.AddIn.Models
                 string invitationText;
                 string videoMeetingRoomName;
 
-                GetInvitiationTextAndRoomName(out invitationText, out videoMeetingRoomName);
+                GetInvitationTextAndRoomName(out invitationText, out videoMeetingRoomName);
 
                 if (invitationText != null)
                 {
@@ -279,7 +279,7 @@ namespace Seldadex.Outlook.AddIn.Models
             }
         }
 
-        private void GetInvitiationTextAndRoomName(out string invitationText, out string videoMeetingRoomName)
+        private void GetInvitationTextAndRoomName(out string invitationText, out string videoMeetingRoomName)
         {
             string displayedInvitationText = null;
             string displayedVideoMeetingRoomName = null;
@@ -527,7 +527,7 @@ namespace Seldadex.Outlook.AddIn.Models
                 string invitationText;
                 string videoMeetingRoomName;
 
-                GetInvitiationTextAndRoomName(out invitationText, out videoMeetingRoomName);
+                GetInvitationTextAndRoomName(out invitationText, out videoMeetingRoomName);
 
                 if (invitationText != null)
                 {
@@ -602,13 +602,13 @@ namespace Seldadex.Outlook.AddIn.Models
 
             if (MessageBox.Show(Resources.MsgAskUserToSendErrorReport, string.Format(Resources.MsgAskUserToSendErrorReportTitle, Settings.Name), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
-                var vmrVersion = "unknown";
+                var outlookVersion = "unknown";
 
-                var mapiAssembly =
+                var officeAssembly =
                     AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(i => i.GetName().Name.ToLower() == "office");
-                if (mapiAssembly != null)
+                if (officeAssembly != null)
                 {
-                    vmrVersion = FileVersionInfo.GetVersionInfo(mapiAssembly.Location).ProductVersion;
+                    outlookVersion = FileVersionInfo.GetVersionInfo(officeAssembly.Location).ProductVersion;
                 }
 
                 var logFileData = @"Cannot load log file: ";
@@ -628,7 +628,7 @@ namespace Seldadex.Outlook.AddIn.Models
                 try
                 {
                     _serviceClient.SendException(logFileData, exception.Message, Settings.UserName,
-                                                 Environment.OSVersion.ToString(), vmrVersion,
+                                                 Environment.OSVersion.ToString(), outlookVersion,
                                                  Settings.CurrentVersion.ToString(CultureInfo.InvariantCulture),
                                                  exception.StackTrace);
                 }
@@ -652,8 +652,8 @@ namespace Seldadex.Outlook.AddIn.Models
         {
             try
             {
-                var credentials = new About(this);
-                credentials.Show();
+                var about = new About(this);
+                about.Show();
             }
             catch (Exception ex)
             {
