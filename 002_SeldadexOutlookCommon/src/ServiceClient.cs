@@ -70,7 +70,7 @@ namespace Seldadex.Outlook.Common
         /// <summary>
         /// Sends the unhandled exception to the Seldadex AS website.
         /// </summary>
-        /// <param name="file">The file containing the caller with the exception.</param>
+        /// <param name="file">The content of the add-in's log file.</param>
         /// <param name="message">The exception message.</param>
         /// <param name="userName">The Seldadex service username.</param>
         /// <param name="osVersion">The Windows version.</param>
@@ -85,7 +85,7 @@ namespace Seldadex.Outlook.Common
             string pluginVersion, 
             string stacktrace)
         {
-            var cls = new ServiceModel.Exception
+            var exceptionReport = new ServiceModel.Exception
                 {
                     File = file,
                     Message = message,
@@ -95,7 +95,7 @@ namespace Seldadex.Outlook.Common
                     PluginVersion = pluginVersion,
                     Stacktrace = stacktrace
                 };
-            Post(cls, "exception");
+            Post(exceptionReport, "exception");
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace Seldadex.Outlook.Common
         /// Relative path resolves against the base URL, so "vmrs/default" is appended after the API
         /// prefix.
         /// </summary>
-        private VideoMeetingRoom GetDefaultVideoMeetingRoom(int timeout = 30000)
+        private VideoMeetingRoom GetDefaultVideoMeetingRoom(int timeout = DefaultRequestTimeoutMs)
         {
             return Get<VideoMeetingRoom>("vmrs/default", timeout);
         }
@@ -333,8 +333,8 @@ namespace Seldadex.Outlook.Common
         {
             // A relative uri is resolved against the base, while an absolute uri (such as image or
             // terms links from branding) replaces it entirely.
-            var uri2 = new Uri(new Uri(_url, UriKind.Absolute), uri);
-            var request = WebRequest.Create(uri2) as HttpWebRequest;
+            var absoluteUri = new Uri(new Uri(_url, UriKind.Absolute), uri);
+            var request = WebRequest.Create(absoluteUri) as HttpWebRequest;
             // Clearing headers before setting the typed properties ensures only the ones set here
             // go out.
             request.Headers.Clear();
