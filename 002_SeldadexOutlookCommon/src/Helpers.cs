@@ -83,8 +83,7 @@ namespace Seldadex.Outlook.Common
         public static string CalculateSHA1(Stream stream)
         {
             var sha1 = new SHA1CryptoServiceProvider();
-            var checksum = BitConverter.ToString(sha1.ComputeHash(stream)).Replace("-", "");
-            return checksum;
+            return BitConverter.ToString(sha1.ComputeHash(stream)).Replace("-", "");
         }
         /// <summary>
         /// Shell execute lets a URL open in the default browser as well as starting a program.
@@ -153,11 +152,10 @@ namespace Seldadex.Outlook.Common
                     graphic.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
 
                     // Centring offset; for 32x16 this is (0, 8), leaving equal bands top and bottom.
-                    var moveHorizont = Math.Abs(newWidth - 32) / 2;
-                    var movevertical = Math.Abs(newHeight - 32) / 2;
+                    var horizontalOffset = Math.Abs(newWidth - 32) / 2;
+                    var verticalOffset = Math.Abs(newHeight - 32) / 2;
 
-                    var aa = new Rectangle(moveHorizont, movevertical, newWidth, newHeight);
-                    graphic.DrawImage(image, aa);
+                    graphic.DrawImage(image, new Rectangle(horizontalOffset, verticalOffset, newWidth, newHeight));
                 }
                 return thumb;
             }
